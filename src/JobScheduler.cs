@@ -12,7 +12,7 @@ namespace SMSScheduler
         public static void Start()
         {
             SMSUtilities.WriteToFile("SMS service JobScheduler  Start");
-            IScheduler scheduler = StdSchedulerFactory.GetDefaultScheduler();
+            IScheduler scheduler = StdSchedulerFactory.GetDefaultScheduler().Result;
             scheduler.Start();
             IJobDetail job = JobBuilder.Create<SMSJob>().Build();
             // The first run fires immediately, then every 10 seconds with no end.

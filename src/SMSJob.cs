@@ -2,6 +2,7 @@ using BusinessLogicLayer;
 using Quartz;
 using System;
 using System.Data;
+using System.Threading.Tasks;
 
 namespace SMSScheduler
 {
@@ -16,7 +17,7 @@ namespace SMSScheduler
         /// Handles each pending row by TrayId: 0 sends at once, otherwise the row is sent when its
         /// Schedule_Date is due, or, with no schedule, by age.
         /// </summary>
-        public void Execute(IJobExecutionContext context)
+        public async Task Execute(IJobExecutionContext context)
         {
             SMSUtilities.WriteToFile("SMS Sending Start  ------->");
             var eventTransactionBL = new EventTransactionBL();
