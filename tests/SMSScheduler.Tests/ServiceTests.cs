@@ -68,7 +68,8 @@ namespace SMSScheduler.Tests
             SMSUtilities.WriteToFile(first);
             SMSUtilities.WriteToFile(second);
             string log = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs", "ServiceLog_" + DateTime.Now.ToShortDateString().Replace("/", "_") + ".txt");
-            Assert.Equal(new[] { first, second }, File.ReadAllLines(log).Skip(File.ReadAllLines(log).Length - 2));
+            string[] lines = File.ReadAllLines(log);
+            Assert.Equal(new[] { first, second }, lines.Skip(lines.Length - 2));
         }
 
         [Fact]
