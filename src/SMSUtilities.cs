@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Web;
 
 namespace SMSScheduler
 {
@@ -61,24 +62,32 @@ namespace SMSScheduler
                 else if (MethodType.Contains("thridParty"))
                 {
                     // A message that passes IsBase64 is decoded as UTF-8 before it is put into the
-                    // query.
+                    // query. Plain text such as "Test" passes IsBase64 too, but its bytes are not
+                    // valid UTF-8.
                     if (IsBase64(Message))
                     {
                         byte[] bytesDecoded4 = DecodeUrlBase64(Message);
-                        string originalFrom4 = Encoding.UTF8.GetString(bytesDecoded4);
-                        Message = originalFrom4;
+                        try
+                        {
+                            string originalFrom4 = new UTF8Encoding(false, true).GetString(bytesDecoded4);
+                            Message = originalFrom4;
+                        }
+                        catch (ArgumentException)
+                        {
+                            // Not valid UTF-8: the message is plain text and stays as it is.
+                        }
                     }
 
-                    // The message goes into the query string without URL encoding.
-                    Parameters = Parameters.Replace("#to", ToNo.ToString().Trim()).Replace("#message", Message);
+                    // The message is URL-encoded before it goes into the query string.
+                    Parameters = Parameters.Replace("#to", ToNo.ToString().Trim()).Replace("#message", Uri.EscapeDataString(Message));
                     urlQueryString = SMSGatewayURL + "?" + Parameters;
                     response_String = MakeWebRequest(urlQueryString);
                 }
                 else
                 {
                     // Fills the #to, #message, #GUID and #templateid placeholders in the parameter
-                    // template.
-                    Parameters = Parameters.Replace("#to", ToNo.ToString().Trim()).Replace("#message", Message).Replace("#GUID", GUID)
+                    // template; the message is URL-encoded.
+                    Parameters = Parameters.Replace("#to", ToNo.ToString().Trim()).Replace("#message", Uri.EscapeDataString(Message)).Replace("#GUID", GUID)
                         .Replace("#templateid", templateid).Replace("#GUID", GUID);
                     urlQueryString = SMSGatewayURL + "?" + Parameters;
                     // Only the gateway URL is logged, not the query that holds the message.
@@ -102,9 +111,9 @@ namespace SMSScheduler
             {
 
 
-                // The JSON body is built by joining strings, so any quotes in the message or the
-                // number are copied into the body as they are.
-                string json_string = "{\r\n\"apikey\": \"" + APIKey + "\",\r\n\"senderid\": \"" + display + "\",\r\n\"unicode\": \"yes\",\r\n\"schedule\": \"\",\r\n\"sending-time\": \"\",\r\n\"message-type\": \"sms\",\r\n\"sms-list\": [\r\n{\r\n\"message\": \"" + message + "\",\r\n\"mobiles\": \"" + to + "\",\r\n\"client-sms-ids\": \"\"\r\n}\r\n]\r\n}";
+                // The JSON body is built by joining strings; the message is escaped for a JSON
+                // string, while any quotes in the number are copied into the body as they are.
+                string json_string = "{\r\n\"apikey\": \"" + APIKey + "\",\r\n\"senderid\": \"" + display + "\",\r\n\"unicode\": \"yes\",\r\n\"schedule\": \"\",\r\n\"sending-time\": \"\",\r\n\"message-type\": \"sms\",\r\n\"sms-list\": [\r\n{\r\n\"message\": \"" + HttpUtility.JavaScriptStringEncode(message) + "\",\r\n\"mobiles\": \"" + to + "\",\r\n\"client-sms-ids\": \"\"\r\n}\r\n]\r\n}";
 
                 string urlAddress = SMSGatewayURL;
 
@@ -140,20 +149,20 @@ namespace SMSScheduler
             objHttp.ContentType = @"application/x-www-form-urlencoded";
 
 
-            szWriter = new StreamWriter(objHttp.GetRequestStream());
-            szWriter.Write(PostContents); //write post contents to stream.
-
-            szWriter.Close();
+            using (szWriter = new StreamWriter(objHttp.GetRequestStream()))
+            {
+                szWriter.Write(PostContents); //write post contents to stream.
+            }
 
             HttpWebResponse objResponse = null;
 
-            // Failures here are not caught in this method; the caller catches them.
-            objResponse = (HttpWebResponse)objHttp.GetResponse();
-
-            StreamReader szReader = new StreamReader(objResponse.GetResponseStream());
-
-            szOutput = szReader.ReadLine();
-            szReader.Close();
+            // Failures here are not caught in this method; the caller catches them. The using
+            // blocks close the writer, response and reader either way.
+            using (objResponse = (HttpWebResponse)objHttp.GetResponse())
+            using (StreamReader szReader = new StreamReader(objResponse.GetResponseStream()))
+            {
+                szOutput = szReader.ReadLine();
+            }
             return szOutput;
         }
         public static void WriteToFile(string Message)

@@ -95,11 +95,16 @@ namespace SMSScheduler.Tests
             AddSMS(0, "201", "json hello", gatewayId: 1);
             AddSMS(0, "202", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("Grüße")), gatewayId: 2);
             AddSMS(0, "203", "template hello", "g-1", "42", gatewayId: 3);
+            AddSMS(0, "204", "Test", gatewayId: 2);
+            AddSMS(0, "205", "50% off & more = #1", gatewayId: 2);
+            AddSMS(0, "206", "A&B #GUID 100%", "g-2", "7", gatewayId: 3);
+            AddSMS(0, "207", "say \"hi\" \\o/\nline two", gatewayId: 1);
 
             await new SMSJob().Execute(null);
 
-            Assert.Equal(new object[] { 1, 1, 1 }, Statuses());
-            Assert.Equal(new[] { "201\tjson hello\tapikey=KEY1\tsenderid=NWIND", "202\tGrüße", "203\ttemplate hello\tguid=g-1\ttemplateid=42" },
+            Assert.Equal(new object[] { 1, 1, 1, 1, 1, 1, 1 }, Statuses());
+            Assert.Equal(new[] { "201\tjson hello\tapikey=KEY1\tsenderid=NWIND", "202\tGrüße", "203\ttemplate hello\tguid=g-1\ttemplateid=42",
+                "204\tTest", "205\t50% off & more = #1", "206\tA&B #GUID 100%\tguid=g-2\ttemplateid=7", "207\tsay \"hi\" \\o/", "line two\tapikey=KEY1\tsenderid=NWIND" },
                 File.ReadAllLines(gateway.Outbox));
         }
 
