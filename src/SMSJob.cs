@@ -37,16 +37,13 @@ namespace SMSScheduler
                         {
                             if (item["Schedule_Date"] != DBNull.Value)
                             {
-                                // The tray is marked as started before the due check, so a row
-                                // scheduled in the future is still updated on every ten-second
-                                // pass until it is due.
-                                eventTransactionBL.UpdateAlertTray(Convert.ToInt32(item["TrayId"]), 1, 1, "SMS Sending Start Successfully");
                                 DateTime scDate = Convert.ToDateTime(item["Schedule_Date"]);
                                 // A future Schedule_Date skips the row without updating the
-                                // transaction, so it stays pending and is tried again on a later
-                                // pass.
+                                // transaction or the tray, so it stays pending and is tried again
+                                // on a later pass. The tray is marked as started once it is due.
                                 if (scDate <= DateTime.Now)
                                 {
+                                    eventTransactionBL.UpdateAlertTray(Convert.ToInt32(item["TrayId"]), 1, 1, "SMS Sending Start Successfully");
                                     string response_String = SMSUtilities.InvokeSMSAlert(item["URL"].ToString().Trim(),
                                         item["User_Name"].ToString().Trim(),
                                         item["Password"].ToString().Trim(),
@@ -83,9 +80,8 @@ namespace SMSScheduler
                                 {
                                     SMSUtilities.WriteToFile("SMS Job ------->  Transaction_Id ------->" + Convert.ToInt32(item["Transaction_Id"]) + "Creation_Date------->" + CreationDate);
                                     eventTransactionBL.UpdateTransaction(Convert.ToInt32(item["Transaction_Id"]), -99, "2 days before Old Data status changed");
-                                    // break leaves the whole loop, so every row after the first
-                                    // expired one waits for the next pass.
-                                    break;
+                                    // continue goes on with the next row in the same pass.
+                                    continue;
                                 }
                                 eventTransactionBL.UpdateAlertTray(Convert.ToInt32(item["TrayId"]), 1, 1, "SMS Sending Start Successfully");
                                 string response_String = SMSUtilities.InvokeSMSAlert(item["URL"].ToString().Trim(),

@@ -68,9 +68,9 @@ namespace SMSScheduler.Tests
 
             await new SMSJob().Execute(null);
 
-            Assert.Equal(new object[] { 1, 0, 1, 1, -99, 0 }, Statuses());
-            Assert.Equal(new[] { "100\tno tray", "102\tscheduled due", "103\tunscheduled fresh" }, File.ReadAllLines(gateway.Outbox));
-            Assert.Equal(3L, Database.Scalar("SELECT count(*) FROM alert_tray WHERE status = 1 AND is_started = 1 AND remark = 'SMS Sending Start Successfully'"));
+            Assert.Equal(new object[] { 1, 0, 1, 1, -99, 1 }, Statuses());
+            Assert.Equal(new[] { "100\tno tray", "102\tscheduled due", "103\tunscheduled fresh", "105\tafter the expired one" }, File.ReadAllLines(gateway.Outbox));
+            Assert.Equal(2L, Database.Scalar("SELECT count(*) FROM alert_tray WHERE status = 1 AND is_started = 1 AND remark = 'SMS Sending Start Successfully'"));
         }
 
         [Fact]
