@@ -21,7 +21,7 @@ namespace SMSScheduler
                    || base64String.Contains(" ") || base64String.Contains("\t") || base64String.Contains("\r") || base64String.Contains("\n"))
                     return false;
 
-                var data = Convert.FromBase64String(base64String);
+                Convert.FromBase64String(base64String);
                 return true;
             }
             catch (Exception)
@@ -66,11 +66,10 @@ namespace SMSScheduler
                     // valid UTF-8.
                     if (IsBase64(Message))
                     {
-                        byte[] bytesDecoded4 = DecodeUrlBase64(Message);
+                        byte[] decodedBytes = DecodeUrlBase64(Message);
                         try
                         {
-                            string originalFrom4 = new UTF8Encoding(false, true).GetString(bytesDecoded4);
-                            Message = originalFrom4;
+                            Message = new UTF8Encoding(false, true).GetString(decodedBytes);
                         }
                         catch (ArgumentException)
                         {
@@ -106,7 +105,6 @@ namespace SMSScheduler
         protected static string MakeWebRequestJSON(string SMSGatewayURL, string APIKey, string to, string message, string display)
         {
             string strRetVal = "";
-            StringBuilder strURL = new StringBuilder();
             try
             {
 
@@ -115,12 +113,10 @@ namespace SMSScheduler
                 // string, while any quotes in the number are copied into the body as they are.
                 string json_string = "{\r\n\"apikey\": \"" + APIKey + "\",\r\n\"senderid\": \"" + display + "\",\r\n\"unicode\": \"yes\",\r\n\"schedule\": \"\",\r\n\"sending-time\": \"\",\r\n\"message-type\": \"sms\",\r\n\"sms-list\": [\r\n{\r\n\"message\": \"" + HttpUtility.JavaScriptStringEncode(message) + "\",\r\n\"mobiles\": \"" + to + "\",\r\n\"client-sms-ids\": \"\"\r\n}\r\n]\r\n}";
 
-                string urlAddress = SMSGatewayURL;
-
                 var client = new WebClient();
                 client.Headers["Content-type"] = "application/json";
                 client.Encoding = Encoding.UTF8;
-                strRetVal = client.UploadString(urlAddress, "POST", json_string);
+                strRetVal = client.UploadString(SMSGatewayURL, "POST", json_string);
             }
             catch (Exception ex)
             {
@@ -135,12 +131,9 @@ namespace SMSScheduler
         /// </summary>
         public static string MakeWebRequest(string strURL)
         {
-            string strRetVal = "";
             string PostContents = "";
             StreamWriter szWriter = null;
-            Uri PostURL = null;
             HttpWebRequest objHttp = null;
-            string szInputLine = null;
             string szOutput = null;
 
             objHttp = (HttpWebRequest)HttpWebRequest.Create(strURL);
