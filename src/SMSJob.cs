@@ -134,15 +134,15 @@ namespace SMSScheduler
                     }
                     catch (Exception ex)
                     {
-                        SMSUtilities.WriteToFile("Issue in SMS Job ------->  Transaction_Id ------->" + Convert.ToInt32(item["Transaction_Id"]) + "ClientMessage------->" + ex.Message.ToString());
-                        eventTransactionBL.UpdateTransaction(Convert.ToInt32(item["Transaction_Id"]), 2, ex.Message.ToString());
+                        SMSUtilities.WriteToFile("Issue in SMS Job ------->  Transaction_Id ------->" + Convert.ToInt32(item["Transaction_Id"]) + "ClientMessage------->" + ex.Message);
+                        eventTransactionBL.UpdateTransaction(Convert.ToInt32(item["Transaction_Id"]), 2, ex.Message);
                     }
                 }
             }
             catch (Exception ex)
             {
-                SMSUtilities.WriteToFile("Issue in SMS Job ------->  Transaction_Id ------->" + 0 + "ClientMessage------->" + ex.Message.ToString());
-                SMSUtilities.WriteToFile("Issue in SMS Job -------> " + ex.Message.ToString());
+                SMSUtilities.WriteToFile("Issue in SMS Job ------->  Transaction_Id ------->" + 0 + "ClientMessage------->" + ex.Message);
+                SMSUtilities.WriteToFile("Issue in SMS Job -------> " + ex.Message);
             }
         }
     }

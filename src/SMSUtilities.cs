@@ -55,8 +55,8 @@ namespace SMSScheduler
                     string[] parts = Parameters.Split('&');
                     string[] parts1 = parts[0].Split('=');
                     string[] parts2 = parts[1].Split('=');
-                    string APIKey = parts1[1].ToString().Trim();
-                    string display = parts2[1].ToString().Trim();
+                    string APIKey = parts1[1].Trim();
+                    string display = parts2[1].Trim();
                     response_String = MakeWebRequestJSON(SMSGatewayURL, APIKey, ToNo, Message, display);
                 }
                 else if (MethodType.Contains("thridParty"))
@@ -78,7 +78,7 @@ namespace SMSScheduler
                     }
 
                     // The message is URL-encoded before it goes into the query string.
-                    Parameters = Parameters.Replace("#to", ToNo.ToString().Trim()).Replace("#message", Uri.EscapeDataString(Message));
+                    Parameters = Parameters.Replace("#to", ToNo.Trim()).Replace("#message", Uri.EscapeDataString(Message));
                     urlQueryString = SMSGatewayURL + "?" + Parameters;
                     response_String = MakeWebRequest(urlQueryString);
                 }
@@ -86,7 +86,7 @@ namespace SMSScheduler
                 {
                     // Fills the #to, #message, #GUID and #templateid placeholders in the parameter
                     // template; the message is URL-encoded.
-                    Parameters = Parameters.Replace("#to", ToNo.ToString().Trim()).Replace("#message", Uri.EscapeDataString(Message)).Replace("#GUID", GUID)
+                    Parameters = Parameters.Replace("#to", ToNo.Trim()).Replace("#message", Uri.EscapeDataString(Message)).Replace("#GUID", GUID)
                         .Replace("#templateid", templateid).Replace("#GUID", GUID);
                     urlQueryString = SMSGatewayURL + "?" + Parameters;
                     // Only the gateway URL is logged, not the query that holds the message.
@@ -96,7 +96,7 @@ namespace SMSScheduler
             }
             catch (Exception ex)
             {
-                WriteToFile("Service Exception:" + ex.Message.ToString());
+                WriteToFile("Service Exception:" + ex.Message);
             }
 
             return response_String;
@@ -120,7 +120,7 @@ namespace SMSScheduler
             }
             catch (Exception ex)
             {
-                WriteToFile("Service Exception:" + ex.Message.ToString());
+                WriteToFile("Service Exception:" + ex.Message);
             }
 
             return strRetVal;
